@@ -98,7 +98,8 @@ internal class LauncherForm : Form
     private void Play()
     {
         string exe = Path.Combine(patcher.Dir, Patcher.GameExe);
-        if (!File.Exists(exe) && File.Exists(Path.Combine(patcher.Dir, Patcher.LegacyExe))) exe = Path.Combine(patcher.Dir, Patcher.LegacyExe);
+        string legacy = Path.Combine(patcher.Dir, Patcher.LegacyExe);
+        if (!File.Exists(exe) && File.Exists(legacy)) exe = legacy;
         try
         {
             // Not through the shell, which would open EvteDor.bin by its extension instead of
