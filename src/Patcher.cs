@@ -505,6 +505,11 @@ internal class Patcher
         }
     }
 
+    // cmd.exe reads a script in the console's OEM code page, so non-ASCII folder and file names
+    // are written in it too.
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    private static extern int GetOEMCP();
+
     private void StartSelfUpdate(string own, string fresh)
     {
         string script = Path.Combine(Dir, "launcher_update.cmd");
@@ -513,7 +518,7 @@ internal class Patcher
         // launcher, starts it and deletes itself.
         File.WriteAllText(script,
             "@echo off\r\ncd /d \"" + Dir + "\"\r\nping 127.0.0.1 -n 3 > nul\r\nmove /y \"" + Path.GetFileName(fresh) +
-            "\" \"" + name + "\" > nul\r\nstart \"\" \"" + name + "\"\r\ndel \"%~f0\"\r\n", Encoding.ASCII);
+            "\" \"" + name + "\" > nul\r\nstart \"\" \"" + name + "\"\r\ndel \"%~f0\"\r\n", Encoding.GetEncoding(GetOEMCP()));
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
         {
             WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
